@@ -125,9 +125,11 @@ namespace TomeOfFoods.Example
             string[] words = rest.Split(' ');
             int n = 1;
             if (words.Length > 1 && int.TryParse(words[words.Length - 1], out int index)) { n = index; rest = string.Join(" ", words.Take(words.Length - 1)); }
-            TMP_Text target = ShownTexts().Where(t => Tags.Replace(t.text, "") == rest).Skip(n - 1).FirstOrDefault();
-            if (target == null) { System.Console.WriteLine("nothing shown reads \"" + rest + "\""); return; }
-            MoveTo(target.gameObject);
+            GameObject target = ShownTexts().Where(t => Tags.Replace(t.text, "") == rest).Select(t => t.gameObject)
+                .OrderByDescending(g => Mathf.Round(((RectTransform)g.transform).ScreenRect().center.y)).ThenBy(g => ((RectTransform)g.transform).ScreenRect().center.x)
+                .Skip(n - 1).FirstOrDefault() ?? Shown(World.Canvas, rest);
+            if (target == null) { System.Console.WriteLine("nothing shown reads or is named \"" + rest + "\""); return; }
+            MoveTo(target);
             Frame(button: how == "click" ? 0 : how == "rclick" ? 1 : -1);
             if (how == "hover") System.Console.WriteLine("tip: " + Indent(TipText()));
         }
@@ -158,7 +160,7 @@ namespace TomeOfFoods.Example
 
         // ----- the screen as text -------------------------------------------------------------
 
-        /// <summary>Every text shown, in the order drawn.</summary>
+        /// <summary>Every text shown, in the order drawn. Commands count them from the top of the screen down, then left to right.</summary>
         public IEnumerable<TMP_Text> ShownTexts() => World.Canvas.GetComponentsInChildren<TMP_Text>();
 
         /// <summary>The first shown object of that name under root, or null.</summary>

@@ -26,32 +26,30 @@ namespace UnityEngine
 
     public static class Input
     {
-        private static HashSet<KeyCode> _held = new HashSet<KeyCode>();
-        private static HashSet<KeyCode> _heldBefore = new HashSet<KeyCode>();
+        private static HashSet<KeyCode> _down = new HashSet<KeyCode>();
         private static int _button = -1;
 
         public static Vector3 mousePosition { get; set; }
 
         public static Vector2 mouseScrollDelta { get; set; }
 
-        public static bool GetKey(KeyCode key) => _held.Contains(key);
+        public static bool GetKey(KeyCode key) => _down.Contains(key);
 
-        /// <summary>True only in the frame the key went down.</summary>
-        public static bool GetKeyDown(KeyCode key) => _held.Contains(key) && !_heldBefore.Contains(key);
+        /// <summary>True in the frame the key went down: the host presses keys for one frame at a time.</summary>
+        public static bool GetKeyDown(KeyCode key) => _down.Contains(key);
 
         public static bool GetMouseButtonDown(int button) => _button == button;
 
-        /// <summary>The host's part: the keys held and the mouse button that goes down (-1: none) this frame.</summary>
-        public static void SetFrame(IEnumerable<KeyCode> held, int buttonDown)
+        /// <summary>The host's part: the keys that go down and the mouse button that goes down (-1: none) this frame.</summary>
+        public static void SetFrame(IEnumerable<KeyCode> down, int buttonDown)
         {
-            _held = new HashSet<KeyCode>(held);
+            _down = new HashSet<KeyCode>(down);
             _button = buttonDown;
         }
 
         internal static void EndFrame()
         {
-            _heldBefore = _held;
-            _held = new HashSet<KeyCode>();
+            _down = new HashSet<KeyCode>();
             _button = -1;
             mouseScrollDelta = Vector2.zero;
         }
