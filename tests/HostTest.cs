@@ -41,8 +41,9 @@ namespace TomeOfFoods.Tests
         protected string[] Rows(string screen) =>
             screen.Split('\n').Where(l => l.StartsWith("row: ")).Select(l => l.Substring(5)).ToArray();
 
-        /// <summary>The row of the food shown under that name, or null.</summary>
-        protected string Row(string screen, string food) => Rows(screen).FirstOrDefault(r => r.Contains("] " + food + " |"));
+        /// <summary>The row of the food shown under that name (its colour after it, if shown), or null.</summary>
+        protected string Row(string screen, string food) =>
+            Rows(screen).FirstOrDefault(r => r.Contains("] " + food + " |") || r.Contains("] " + food + " #"));
 
         /// <summary>One cell of a row line, counted from 0 at the name.</summary>
         protected static string Cell(string row, int index) => row.Split(" | ")[index].Trim();
