@@ -26,20 +26,18 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = new Version(Version);
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public Version Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInProcess : Attribute
     {
-        public BepInProcess(string ProcessName) => this.ProcessName = ProcessName;
-
-        public string ProcessName { get; }
+        public BepInProcess(string ProcessName)
+        {
+        }
     }
 
     public static class Paths
@@ -308,7 +306,5 @@ namespace BepInEx.Configuration
         public override bool Equals(object other) => other is KeyboardShortcut k && k.Serialize() == Serialize();
 
         public override int GetHashCode() => Serialize().GetHashCode();
-
-        public override string ToString() => Serialize();
     }
 }

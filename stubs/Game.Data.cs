@@ -19,7 +19,6 @@ public class ItemDrop : MonoBehaviour
     {
         public enum ItemType
         {
-            None,
             Material,
             Consumable,
         }
@@ -160,7 +159,6 @@ public class Character : MonoBehaviour
 {
     public enum Faction
     {
-        Players,
         AnimalsVeg,
         ForestMonsters,
         Undead,

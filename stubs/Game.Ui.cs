@@ -104,22 +104,16 @@ public class Terminal : MonoBehaviour
 
     public class ConsoleEventArgs
     {
-        public string[] Args;
-        public string FullLine;
         public Terminal Context;
     }
 
     /// <summary>A command typed into the console; making one registers it.</summary>
     public class ConsoleCommand
     {
-        public readonly string Command;
-        public readonly string Description;
         private readonly ConsoleEvent action;
 
         public ConsoleCommand(string command, string description, ConsoleEvent action)
         {
-            Command = command;
-            Description = description;
             this.action = action;
             commands[command] = this;
         }
@@ -135,7 +129,7 @@ public class Terminal : MonoBehaviour
         string[] words = text.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
         if (words.Length == 0) return;
         if (!commands.TryGetValue(words[0], out ConsoleCommand command)) { AddString("Unknown command " + words[0]); return; }
-        command.RunAction(new ConsoleEventArgs { Args = words, FullLine = text, Context = this });
+        command.RunAction(new ConsoleEventArgs { Context = this });
     }
 }
 
@@ -203,7 +197,6 @@ public class MessageHud : MonoBehaviour
 
     public enum MessageType
     {
-        TopLeft,
         Center,
     }
 

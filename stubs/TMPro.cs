@@ -29,7 +29,6 @@ namespace TMPro
     {
         Normal = 0,
         Bold = 1,
-        Italic = 2,
     }
 
     public class TMP_Text : Graphic

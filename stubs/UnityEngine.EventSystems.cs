@@ -52,12 +52,9 @@ namespace UnityEngine.EventSystems
         {
             Left,
             Right,
-            Middle,
         }
 
         public InputButton button { get; set; }
-
-        public Vector2 position { get; set; }
 
         public Vector2 delta { get; set; }
     }
@@ -83,7 +80,7 @@ namespace UnityEngine.EventSystems
         internal void Process()
         {
             Vector2 point = Input.mousePosition;
-            PointerEventData data = new PointerEventData { position = point };
+            PointerEventData data = new PointerEventData();
             GameObject hit = Raycast(point);
             List<GameObject> chain = new List<GameObject>();
             for (Transform t = hit != null ? hit.transform : null; t != null; t = t.parent) chain.Add(t.gameObject);
@@ -95,7 +92,7 @@ namespace UnityEngine.EventSystems
             foreach (GameObject reached in chain)
                 if (reached != null && !before.Contains(reached)) Execute<IPointerEnterHandler>(reached, h => h.OnPointerEnter(data));
 
-            int button = Input.GetMouseButtonDown(0) ? 0 : Input.GetMouseButtonDown(1) ? 1 : Input.GetMouseButtonDown(2) ? 2 : -1;
+            int button = Input.GetMouseButtonDown(0) ? 0 : Input.GetMouseButtonDown(1) ? 1 : -1;
             if (button < 0 || hit == null) return;
             Selectable selectable = hit.GetComponentInParent<Selectable>();
             SetSelectedGameObject(selectable != null ? selectable.gameObject : null);
@@ -109,7 +106,7 @@ namespace UnityEngine.EventSystems
         {
             GameObject target = Handler<IDragHandler>(dragged);
             if (target == null) return;
-            PointerEventData data = new PointerEventData { position = Input.mousePosition, delta = delta };
+            PointerEventData data = new PointerEventData { delta = delta };
             Execute<IBeginDragHandler>(target, h => h.OnBeginDrag(data));
             Execute<IDragHandler>(target, h => h.OnDrag(data));
             Execute<IEndDragHandler>(target, h => h.OnEndDrag(data));

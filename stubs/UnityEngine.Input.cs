@@ -21,7 +21,6 @@ namespace UnityEngine
     {
         None,
         Locked,
-        Confined,
     }
 
     public static class Input
@@ -107,8 +106,6 @@ namespace UnityEngine
 
         public void SetPixel(int x, int y, Color color) => _pixels[y * width + x] = color;
 
-        public Color GetPixel(int x, int y) => _pixels[y * width + x];
-
         public void Apply()
         {
         }
@@ -118,11 +115,9 @@ namespace UnityEngine
     {
         public Texture2D texture { get; private set; }
 
-        public Rect rect { get; private set; }
-
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot)
         {
-            return new Sprite { texture = texture, rect = rect };
+            return new Sprite { texture = texture };
         }
     }
 

@@ -37,8 +37,6 @@ namespace UnityEngine
 
         public override int GetHashCode() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
 
-        public override string ToString() => name;
-
         public static void Destroy(Object obj)
         {
             if (obj == null) return;
@@ -132,8 +130,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get; private set; }
-
-        public GameObject gameObject => this;
 
         public bool activeSelf => _activeSelf;
 
@@ -289,11 +285,7 @@ namespace UnityEngine
 
         public T GetComponent<T>() => _gameObject.GetComponent<T>();
 
-        public T[] GetComponents<T>() => _gameObject.GetComponents<T>();
-
         public T GetComponentInChildren<T>(bool includeInactive = false) => _gameObject.GetComponentInChildren<T>(includeInactive);
-
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => _gameObject.GetComponentsInChildren<T>(includeInactive);
 
         public T GetComponentInParent<T>() => _gameObject.GetComponentInParent<T>();
 

@@ -309,12 +309,9 @@ namespace UnityEngine.UI
         public enum FitMode
         {
             Unconstrained,
-            MinSize,
             PreferredSize,
         }
 
         public FitMode verticalFit { get; set; }
-
-        public FitMode horizontalFit { get; set; }
     }
 }
