@@ -26,6 +26,7 @@ namespace TomeOfFoods.Tests
             string screen = Run("key Escape");
             Assert.Contains("tome: open", screen);
             Assert.DoesNotContain("menu:", screen);
+            Assert.Contains("menu closed", screen);
             Assert.Contains("tome: closed", Run("key Escape"));
         }
 
@@ -243,7 +244,7 @@ namespace TomeOfFoods.Tests
             string all = Run("key F3", "frame");
             string one = Run("click All Foods", "click Discovered");
             Assert.StartsWith("tome: open, 1410x474", all);
-            Assert.Equal("1", Rows(one).Length.ToString());
+            Assert.Single(Rows(one));
             Assert.StartsWith("tome: open, 1100x200", one);
         }
 
