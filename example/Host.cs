@@ -125,9 +125,10 @@ namespace TomeOfFoods.Example
             string[] words = rest.Split(' ');
             int n = 1;
             if (words.Length > 1 && int.TryParse(words[words.Length - 1], out int index)) { n = index; rest = string.Join(" ", words.Take(words.Length - 1)); }
-            GameObject target = ShownTexts().Where(t => Tags.Replace(t.text, "") == rest).Select(t => t.gameObject)
-                .OrderByDescending(g => Mathf.Round(((RectTransform)g.transform).ScreenRect().center.y)).ThenBy(g => ((RectTransform)g.transform).ScreenRect().center.x)
-                .Skip(n - 1).FirstOrDefault() ?? Shown(World.Canvas, rest);
+            GameObject target = ShownTexts().Where(t => Tags.Replace(t.text, "") == rest)
+                .Select(t => (go: t.gameObject, at: t.rectTransform.ScreenRect().center))
+                .OrderByDescending(t => Mathf.Round(t.at.y)).ThenBy(t => t.at.x)
+                .Skip(n - 1).Select(t => t.go).FirstOrDefault() ?? Shown(World.Canvas, rest);
             if (target == null) { System.Console.WriteLine("nothing shown reads or is named \"" + rest + "\""); return; }
             MoveTo(target);
             Frame(button: how == "click" ? 0 : how == "rclick" ? 1 : -1);
