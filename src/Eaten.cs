@@ -200,8 +200,9 @@ internal static class Pantry
                 continue;
             }
 
-            var name = Localize(shared.m_name, null);
-            // Foods whose name is empty, or still reads as a "$" key, are left out of the list.
+            var name = Localize(shared.m_name, "");
+            // Foods whose name is empty (an untranslated "$" key gives the empty fallback), or still
+            // reads as a "$" key, are left out of the list.
             if (string.IsNullOrEmpty(name) || name.StartsWith("$", StringComparison.Ordinal))
             {
                 continue;

@@ -13,9 +13,11 @@ namespace TomeOfFoods.Tests
     public class TableTests : HostTest
     {
         [Fact]
-        public void The_table_lists_every_food_with_its_icon_and_figures_and_leaves_out_one_without_an_icon()
+        public void The_table_lists_every_food_with_its_icon_and_figures_and_leaves_out_one_without_an_icon_or_name()
         {
+            World.Food("Untold", "Untold", 10, 10, 0, 1, 600, 0.1f, 10).m_itemData.m_shared.m_name = "$item_untold_word";
             string screen = Run("key F3", "frame");
+            Assert.Null(Row(screen, "item_untold_word"));
             Assert.Contains("count: Showing 11 of 11 foods", screen);
             Assert.Equal(11, Rows(screen).Length);
             Assert.Null(Row(screen, "Ghost Soup"));
