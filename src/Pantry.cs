@@ -510,9 +510,9 @@ internal static class Pantry
             // Only a lower rank replaces the current choice, so on a tie the station listed first
             // is kept. Example: a station of unknown biome (rank 99) and one in the Meadows (rank
             // 1) give the Meadows station.
-            foreach (var done in cooking)
+            foreach (var cook in cooking)
             {
-                var rank = Biomes.Rank(Provenance.BiomeOf("piece:" + done.Station.name));
+                var rank = Biomes.Rank(Provenance.BiomeOf("piece:" + cook.Station.name));
                 // Rank 0 would otherwise sort before every known biome.
                 if (rank == 0)
                 {
@@ -523,7 +523,7 @@ internal static class Pantry
                 if (rank < chosenRank)
                 {
                     chosenRank = rank;
-                    chosen = done;
+                    chosen = cook;
                 }
             }
 
@@ -540,11 +540,11 @@ internal static class Pantry
             food.Fires = new List<string>();
             // Stations that cook the same food from a different raw item are not listed; the
             // chosen station itself is.
-            foreach (var done in cooking)
+            foreach (var cook in cooking)
             {
-                if (done.From == chosen.From && done.Station != null)
+                if (cook.From == chosen.From && cook.Station != null)
                 {
-                    food.Fires.Add(done.Station.name);
+                    food.Fires.Add(cook.Station.name);
                 }
             }
 
@@ -576,14 +576,14 @@ internal static class Pantry
             var seedPiece = grown[0].GetComponent<Piece>();
             if (seedPiece != null && seedPiece.m_resources != null)
             {
-                foreach (var number in seedPiece.m_resources)
+                foreach (var need in seedPiece.m_resources)
                 {
-                    if (number?.m_resItem == null || number.m_amount <= 0)
+                    if (need?.m_resItem == null || need.m_amount <= 0)
                     {
                         continue;
                     }
 
-                    food.Notes.Add("Grown from " + ItemName(number.m_resItem) + ".");
+                    food.Notes.Add("Grown from " + ItemName(need.m_resItem) + ".");
                     break;
                 }
             }
@@ -661,15 +661,15 @@ internal static class Pantry
             food.EatenLeft = -1f;
             if (eaten != null)
             {
-                foreach (var have in eaten)
+                foreach (var meal in eaten)
                 {
-                    if (have == null || have.m_item == null || have.m_item.m_shared == null
-                        || have.m_item.m_shared.m_name != food.NameKey)
+                    if (meal == null || meal.m_item == null || meal.m_item.m_shared == null
+                        || meal.m_item.m_shared.m_name != food.NameKey)
                     {
                         continue;
                     }
 
-                    food.EatenLeft = have.m_time;
+                    food.EatenLeft = meal.m_time;
                 }
             }
         }

@@ -354,18 +354,18 @@ namespace TomeOfFoods
                 if (_ways.ContainsKey(node)) continue;
                 var creature = entry.Value.GetComponent<Character>();
                 if (creature == null) continue;
-                var fromFaction = FromFaction(creature.m_faction);
-                string fromFactionLabel = "by faction";
+                var home = FromFaction(creature.m_faction);
+                string why = "by faction";
                 // The faction is tried first, and only a creature whose faction maps to None is
                 // tried as a boss, by the key its defeat sets.
-                if (fromFaction == Heightmap.Biome.None)
+                if (home == Heightmap.Biome.None)
                 {
-                    fromFaction = BossHome(creature.m_defeatSetGlobalKey);
-                    fromFactionLabel = "a boss";
+                    home = BossHome(creature.m_defeatSetGlobalKey);
+                    why = "a boss";
                 }
                 // A creature that neither its faction nor its key can place gets no way here.
-                if (fromFaction == Heightmap.Biome.None) continue;
-                Add(node, new Way { Floor = fromFaction, Why = fromFactionLabel });
+                if (home == Heightmap.Biome.None) continue;
+                Add(node, new Way { Floor = home, Why = why });
             }
         }
 
@@ -800,9 +800,9 @@ namespace TomeOfFoods
             {
                 // Needs[0] is the piece node; a missing piece rejects the way when strict, and
                 // otherwise the floor stands alone.
-                var item = way.Needs.Count > 0 ? Get(way.Needs[0]) : Heightmap.Biome.None;
-                if (item == Heightmap.Biome.None) { if (strict) return Heightmap.Biome.None; }
-                else f = Biomes.Later(f, item);
+                var piece = way.Needs.Count > 0 ? Get(way.Needs[0]) : Heightmap.Biome.None;
+                if (piece == Heightmap.Biome.None) { if (strict) return Heightmap.Biome.None; }
+                else f = Biomes.Later(f, piece);
                 // Level 1 needs no upgrades, so the piece alone decides.
                 int r = way.Level - 1; if (r <= 0) return f;
                 // Unplaced upgrades are left out of rest; strict mode rejects the way if any

@@ -74,8 +74,8 @@ namespace TomeOfFoods
                     sb.Append("    ").Append(Provenance.Explain(f.Prefab)).Append('\n');
                     // NeedsOf may return null, which the next line checks, and then no indented
                     // need lines are written.
-                    List<string> auto = Provenance.NeedsOf(f.Prefab);
-                    if (auto != null) foreach (string ci in auto) sb.Append("        ").Append(Provenance.Explain(ci)).Append('\n');
+                    List<string> needs = Provenance.NeedsOf(f.Prefab);
+                    if (needs != null) foreach (string need in needs) sb.Append("        ").Append(Provenance.Explain(need)).Append('\n');
                     sb.Append('\n');
                 }
 
