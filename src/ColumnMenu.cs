@@ -70,9 +70,9 @@ namespace TomeOfFoods
 
                 // The label fills the left 122 of the 188-wide row; the value sits at 126 and is
                 // 56 wide.
-                UiKit.Place(UiKit.Text(row.transform, "Label", column.Header, 15f, TextAlignmentOptions.Left).rectTransform, 6f, 0f, 122f, 24f);
+                UiKit.Place(UiKit.Text(row.transform, "Label", column.Header, 15f, TextAlignmentOptions.Left).rectTransform, 6f, 0f, 122f, MenuKit.RowH);
                 TextMeshProUGUI value = UiKit.Text(row.transform, "Value", "", 15f, TextAlignmentOptions.Right, UiKit.Gold);
-                UiKit.Place(value.rectTransform, 126f, 0f, 56f, 24f);
+                UiKit.Place(value.rectTransform, 126f, 0f, 56f, MenuKit.RowH);
 
                 Action paint = () =>
                 {

@@ -61,7 +61,7 @@ namespace TomeOfFoods
                 string prefab = food.Prefab;
                 // Close runs before onChanged, so the menu is gone before the caller refreshes.
                 GameObject row = MenuKit.Row(_menu.transform, y, Width, () => { Flags.Set(prefab, ""); Close(); onChanged?.Invoke(); });
-                UiKit.Place(UiKit.Text(row.transform, "Label", "Clear Flag", 15f, TextAlignmentOptions.Left).rectTransform, 6f, 0f, Width - 24f, 24f);
+                UiKit.Place(UiKit.Text(row.transform, "Label", "Clear Flag", 15f, TextAlignmentOptions.Left).rectTransform, 6f, 0f, Width - 24f, MenuKit.RowH);
                 y += MenuKit.RowH + 2f;
             }
 
@@ -78,7 +78,7 @@ namespace TomeOfFoods
             // Picking the flag already set still writes it and reports a change.
             GameObject row = MenuKit.Row(_menu.transform, y, Width, () => { Flags.Set(prefab, flag); Close(); onChanged?.Invoke(); });
             UiKit.Place(UiKit.Text(row.transform, "Label", Flags.Label(flag), 15f, TextAlignmentOptions.Left,
-                current ? UiKit.Gold : UiKit.Body).rectTransform, 6f, 0f, Width - 24f, 24f);
+                current ? UiKit.Gold : UiKit.Body).rectTransform, 6f, 0f, Width - 24f, MenuKit.RowH);
             return y + MenuKit.RowH + 2f;
         }
     }

@@ -73,8 +73,7 @@ namespace TomeOfFoods
         /// <summary>A row that toggles the entry when clicked anywhere on it.</summary>
         static float Switch(float y, string label, BepInEx.Configuration.ConfigEntry<bool> entry)
         {
-            GameObject row = null;
-            row = MenuKit.Row(_menu.transform, y, Width, () =>
+            GameObject row = MenuKit.Row(_menu.transform, y, Width, () =>
             {
                 if (entry != null) entry.Value = !entry.Value;
                 // Repaints every row, not just this one.
@@ -83,9 +82,9 @@ namespace TomeOfFoods
 
             // The label takes the left 162 of the 228-wide row; the value sits at 166 and is 56
             // wide.
-            UiKit.Place(UiKit.Text(row.transform, "Label", label, 15f, TextAlignmentOptions.Left).rectTransform, 6f, 0f, 162f, 24f);
+            UiKit.Place(UiKit.Text(row.transform, "Label", label, 15f, TextAlignmentOptions.Left).rectTransform, 6f, 0f, 162f, MenuKit.RowH);
             TextMeshProUGUI value = UiKit.Text(row.transform, "Value", "", 15f, TextAlignmentOptions.Right, UiKit.Gold);
-            UiKit.Place(value.rectTransform, 166f, 0f, 56f, 24f);
+            UiKit.Place(value.rectTransform, 166f, 0f, 56f, MenuKit.RowH);
 
             Action paint = () =>
             {

@@ -65,7 +65,7 @@ namespace TomeOfFoods
             line.raycastTarget = false;
             // The line sits 3 below the cursor and is 1 high; the returned cursor moves 8, leaving
             // space on both sides.
-            UiKit.Place(line.rectTransform, 12f, y + 3f, width - RowH, 1f);
+            UiKit.Place(line.rectTransform, 12f, y + 3f, width - 24f, 1f);
             return y + 8f;
         }
 
