@@ -682,7 +682,7 @@ namespace TomeOfFoods
             foreach (string part in parts)
             {
                 int rank;
-                if (int.TryParse(part.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out rank) && rank >= 1 && rank <= 8)
+                if (int.TryParse(part.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out rank) && rank >= 1 && rank <= Biomes.Ranks)
                     _biomes.Add(rank);
             }
 
@@ -820,7 +820,7 @@ namespace TomeOfFoods
                 "Every biome.");
             // rank is copied into a local inside the loop because a for-loop variable is shared
             // across iterations. Without the copy, every lambda would see the final value, 9.
-            for (int r = 1; r <= 8; r++)
+            for (int r = 1; r <= Biomes.Ranks; r++)
             {
                 int rank = r;
                 string name = Biomes.RankName(rank);
@@ -836,9 +836,8 @@ namespace TomeOfFoods
                 "Every type of food.");
             // The All type chip passes Balanced only as a placeholder; with all set to true,
             // ToggleType ignores the fork.
-            foreach (Fork fork in (Fork[])Enum.GetValues(typeof(Fork)))
+            foreach (Fork f in Enum.GetValues(typeof(Fork)))
             {
-                Fork f = fork;
                 MakeChip(parent, 1, 0, () => Pantry.ForkName(f), null,
                     () => _types.Contains(f), () => ToggleType(f, false),
                     f == Fork.Balanced ? "Foods that give health and stamina in near-equal measure." : "Foods that give mostly " + Pantry.ForkName(f).ToLowerInvariant() + ".");
@@ -936,7 +935,7 @@ namespace TomeOfFoods
 
             string text = chip.Text();
             if (chip.Label.text != text) chip.Label.text = text;
-            chip.Bg.color = chip.Over & usable ? ButtonHot : lit ? UiKit.RowSelected : ButtonOff;
+            chip.Bg.color = chip.Over && usable ? ButtonHot : lit ? UiKit.RowSelected : ButtonOff;
             Color color = lit ? UiKit.Gold : UiKit.Dim;
             if (!usable) color.a = 0.45f;
             chip.Label.color = color;
@@ -1569,9 +1568,9 @@ namespace TomeOfFoods
 
         /// <summary>
         /// Each column gets a button cell, hidden columns included but inactive, so the header
-        /// lists match Columns by index. col is copied into captured so each handler keeps its own
-        /// column. Left-click sorts by the column, right-click opens the column menu, and hovering
-        /// shows the column's tip unless that menu is open.
+        /// lists match Columns by index. Each handler keeps its own column. Left-click sorts by the
+        /// column, right-click opens the column menu, and hovering shows the column's tip unless
+        /// that menu is open.
         /// </summary>
         private static void BuildHeaders(Transform parent)
         {
@@ -1581,7 +1580,6 @@ namespace TomeOfFoods
 
             foreach (Column col in Columns)
             {
-                Column captured = col;
                 GameObject cell = new GameObject("H_" + col.Key,
                     typeof(RectTransform), typeof(CanvasRenderer), typeof(Image), typeof(Button), typeof(UiKit.Hover));
                 cell.transform.SetParent(row.transform, false);
@@ -1595,7 +1593,7 @@ namespace TomeOfFoods
                 Button btn = cell.GetComponent<Button>();
                 btn.transition = Selectable.Transition.None;
                 btn.targetGraphic = cimg;
-                btn.onClick.AddListener(delegate { OnHeaderClicked(captured); });
+                btn.onClick.AddListener(delegate { OnHeaderClicked(col); });
 
                 RectTransform rt = cell.GetComponent<RectTransform>();
                 SpanHeader(rt, col);
@@ -1606,7 +1604,7 @@ namespace TomeOfFoods
                 hover.OnHoverChanged = delegate (bool on)
                 {
                     if (cimg != null) cimg.color = on ? hot : normal;
-                    if (on && !ColumnMenu.IsOpen) UiKit.Tip.Show(TipParent(), captured.Tip);
+                    if (on && !ColumnMenu.IsOpen) UiKit.Tip.Show(TipParent(), col.Tip);
                     else UiKit.Tip.Hide();
                 };
                 hover.OnRightClick = delegate
