@@ -169,7 +169,7 @@ namespace TomeOfFoods.Example
             Wild(Heightmap.Biome.Meadows, beech);
 
             _spawns = NewPrefab("SpawnLists", typeof(SpawnSystemList)).GetComponent<SpawnSystemList>();
-            _spawns.m_spawners.Add(new SpawnSystem.SpawnData { m_prefab = boar, m_biome = Heightmap.Biome.Meadows });
+            Spawn(boar, Heightmap.Biome.Meadows);
         }
 
         private static string Word(string key, string text)
